@@ -128,7 +128,9 @@ namespace MopReader.Tests
             });
             _Phone.Execute("bar 收藏夹");
             var list = Find<ListBox>("LB_Post");
+            var emptyNote = (FrameworkElement)Find<Grid>("LayoutRoot").Children[1];
             Assert.Equal(0, list.SelectedIndex);
+            Assert.Equal(Visibility.Collapsed, emptyNote.Visibility);
             _Phone.Execute("tap 2");
             _Phone.Execute("bar delete");
             Assert.Equal((1, "b"), (list.SelectedIndex, ((PostViewModel)list.SelectedItem).Title));
@@ -136,7 +138,7 @@ namespace MopReader.Tests
             _Phone.Execute("bar delete");
             Assert.Equal(-1, list.SelectedIndex);
             Assert.Equal(new[] { false, false }, Enabled());
-            Assert.Equal(Visibility.Visible, ((FrameworkElement)Find<Grid>("LayoutRoot").Children[1]).Visibility);
+            Assert.Equal(Visibility.Visible, emptyNote.Visibility);
         }
 
         [Fact]
