@@ -307,7 +307,7 @@ namespace System.Windows.Media.Animation
         /// <summary>
         /// The values the animation passes through, each with the time it is reached.
         /// </summary>
-        internal abstract IEnumerable<KeyValuePair<TimeSpan, double>> Frames { get; }
+        internal virtual IEnumerable<KeyValuePair<TimeSpan, double>> Frames => Enumerable.Empty<KeyValuePair<TimeSpan, double>>();
     }
 
     /// <summary>
@@ -321,8 +321,6 @@ namespace System.Windows.Media.Animation
         private int _Runs;
 
         public List<Timeline> Children { get; } = new List<Timeline>();
-
-        internal override IEnumerable<KeyValuePair<TimeSpan, double>> Frames => Children.SelectMany(c => c.Frames);
 
         public static void SetTargetName(Timeline element, string name)
         {

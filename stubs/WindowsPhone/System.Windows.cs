@@ -195,8 +195,6 @@ namespace System.Windows
     {
         internal Func<FrameworkElement> _Create;
 
-        public DependencyObject LoadContent() => _Create();
-
         /// <summary>
         /// The element that shows one item: the template's content on the item, or the item's text without one.
         /// </summary>
