@@ -168,6 +168,17 @@ namespace MopReader.Tests
         }
 
         [Fact]
+        public void FavouritesSavedOnDeactivatedComeBackWhenTheEndedAppIsActivated()
+        {
+            Site.OnUI(() => App.ViewModel.FavoritesItems.AddItem(new PostViewModel { Title = "a", Url = Thread }));
+            _Phone.Execute("deactivate");
+
+            Site.Reset(keepStore: true);
+            _Phone.Execute("activate");
+            Assert.Equal(new[] { "a" }, App.ViewModel.FavoritesItems.FavoritesItems.Select(p => p.Title));
+        }
+
+        [Fact]
         public void AboutPageButtonsShowTheirTasks()
         {
             TextWriter console = Console.Out;
