@@ -173,6 +173,16 @@ namespace MopReader
                     }
                 });
             }
+            catch
+            {
+                // A page that fails to parse ends the load as a failed download does, so a later
+                // RefreshData may retry.
+                Deployment.Current.Dispatcher.BeginInvoke(() =>
+                    {
+                        IsLoadError = true;
+                        IsLoading = false;
+                    });
+            }
             finally
             {
                 // The stream is disposed even when parsing throws.
@@ -268,18 +278,22 @@ namespace MopReader
                 if (ColorEndIndex != -1)
                 {
                     string foreColorStr = postItem.Substring(ColorIndex + "style=\"color:".Length, ColorEndIndex - ColorIndex - "style=\"color:".Length);
-                    // The last six characters are read as RRGGBB, so "#FF0000" and "FF0000" both
-                    // give red. "#f00" is shorter than six and stays black. Non-hex characters
-                    // make byte.Parse throw FormatException.
+                    // The last six characters before any trailing ';' are read as RRGGBB, so
+                    // "#FF0000", "FF0000" and "#FF0000;" all give red. "#f00" is shorter than six
+                    // and stays black, and so do non-hex characters.
+                    foreColorStr = foreColorStr.TrimEnd(';', ' ');
                     if (foreColorStr.Length >= 6)
                     {
                         string r = foreColorStr.Substring(foreColorStr.Length - 6, 2);
                         string g = foreColorStr.Substring(foreColorStr.Length - 4, 2);
                         string b = foreColorStr.Substring(foreColorStr.Length - 2, 2);
-                        byte rb = byte.Parse(r, System.Globalization.NumberStyles.HexNumber);
-                        byte gb = byte.Parse(g, System.Globalization.NumberStyles.HexNumber);
-                        byte bb = byte.Parse(b, System.Globalization.NumberStyles.HexNumber);
-                        foreColor = Color.FromArgb(255, rb, gb, bb);
+                        byte rb, gb, bb;
+                        if (byte.TryParse(r, System.Globalization.NumberStyles.HexNumber, null, out rb) &&
+                            byte.TryParse(g, System.Globalization.NumberStyles.HexNumber, null, out gb) &&
+                            byte.TryParse(b, System.Globalization.NumberStyles.HexNumber, null, out bb))
+                        {
+                            foreColor = Color.FromArgb(255, rb, gb, bb);
+                        }
                     }
                 }
             }
@@ -299,14 +313,14 @@ namespace MopReader
                     return false;
                 else
                 {
-                    urlEndIndex = postItem.IndexOf("' ", urlIndex);
+                    urlEndIndex = postItem.IndexOf("' ", urlIndex + " href='".Length);
                     if (urlEndIndex == -1)
                         return false;
                 }
             }
             else
             {
-                urlEndIndex = postItem.IndexOf("\" ", urlIndex);
+                urlEndIndex = postItem.IndexOf("\" ", urlIndex + " href=\"".Length);
                 if (urlEndIndex == -1)
                     return false;
             }

@@ -23,12 +23,12 @@ namespace MopReader.Tests
         {
             ForumViewModel forum = App.ViewModel.ForumItems[1];
             Site.Serve(forum.Url, "<ul>"
-                + "<li class=\"a\"><div class=\"jdwz\"><a href=\"/t/1/0/p.html\" target=\"_blank\" style=\"color:#FF0000\"><b>One</b> &amp; Two</a></div></li>"
+                + "<li class=\"a\"><div class=\"jdwz\"><a href=\"/t/1/0/p.html\" target=\"_blank\" style=\"color:#FF0000;\"><b>One</b> &amp; Two</a></div></li>"
                 + "<li class=\"b\"><a href=\"/t/2/0/p.html\" target=\"right\" style=\"color:#f00\">热帖</a></li>"
                 + "<li class=\"c\"><a href='/t/3/0/p.html' target=\"rightframe\">Normal</a> <span class=\"fontH\">12</span></li>"
                 + "<li class=\"d\"><a href=\"/t/4/0/p.html\" target=\"rightframe\"> <span></span> </a></li>"
                 + "<li class=\"e\"><a href=\"/t/5/0/p.html\" >No style</a></li>"
-                + "<li class=\"f\"><a href=\"/t/6/0/p.html\" target=\"rightframe\">Quiet</a></li></ul>");
+                + "<li class=\"f\"><a href=\" /t/6/0/p.html\" target=\"rightframe\">Quiet</a></li></ul>");
             Site.OnUI(() => forum.RefreshData());
 
             Assert.Equal(new[] { "One & Two", "热帖" }, forum.HotPostItems.Select(p => p.Title));
@@ -36,7 +36,7 @@ namespace MopReader.Tests
             Assert.Equal(new[] { Color.FromArgb(255, 255, 0, 0), Colors.Black }, forum.HotPostItems.Select(p => p.ForegroundColor));
             Assert.Equal(new[] { Grey, Colors.White }, forum.HotPostItems.Select(p => p.BkColor));
             Assert.Equal(new[] { "Normal", "Quiet" }, forum.NormalPostItems.Select(p => p.Title));
-            Assert.Equal("http://dzh.mop.com/t/3/0/p.html", forum.NormalPostItems[0].Url);
+            Assert.Equal(new[] { "http://dzh.mop.com/t/3/0/p.html", "http://dzh.mop.com/t/6/0/p.html" }, forum.NormalPostItems.Select(p => p.Url));
             Assert.Equal(new[] { "12", "" }, forum.NormalPostItems.Select(p => p.PostCount));
             Assert.Equal(new[] { Grey, Colors.White }, forum.NormalPostItems.Select(p => p.BkColor));
 
