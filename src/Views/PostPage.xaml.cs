@@ -129,14 +129,14 @@ namespace MopReader.Views
             string forumIndex = "";
             string strPostIndex = "";
             string strIsHot = "";
-            // The defaults only hold while the key is missing; TryGetValue sets the out value to
-            // null on a miss, so int.Parse then throws.
+            // TryGetValue sets the out value to null on a miss, so a missing FromFavorites is read
+            // as its default "0".
             string strFromFavorites = "0";
             this.NavigationContext.QueryString.TryGetValue("PostIndex",
                         out strPostIndex);
             this.NavigationContext.QueryString.TryGetValue("FromFavorites", out strFromFavorites);
             int postIndex = int.Parse(strPostIndex);
-            int iFromFavorites = int.Parse(strFromFavorites);
+            int iFromFavorites = int.Parse(strFromFavorites ?? "0");
             PostViewModel pvm = null;
             if (iFromFavorites == 1)
             {
