@@ -234,7 +234,9 @@ namespace MopReader
             if (part1 != -1 && part2 != -1)
             {
                 string pageNum = content.Substring(part1 + 1, part2 - part1 - 1);
-                nPageCount = int.Parse(pageNum) + 1;
+                int nLastPageIndex;
+                if (int.TryParse(pageNum, out nLastPageIndex))
+                    nPageCount = nLastPageIndex + 1;
             }
 
             return true;
